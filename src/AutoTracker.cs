@@ -849,7 +849,7 @@ namespace IXVEVO.PdsmqManaged.Extra.Tracking
                 if (_startedRefCount == 1 && postStartupTasks != null && !cancellationToken.IsCancellationRequested)
                 {
                     // should be non-blocking, but non-critical, errors won't break (or stop) auto-tracking
-                    postStartupTasks(this, new PostStartupEventArgs(null));
+                    postStartupTasks(this, new PostStartupEventArgs(postStartupEventContext));
                 }
             }
         }
