@@ -37,7 +37,7 @@ namespace IXVEVO.PdsmqManaged.Core.Client
             get
             {
                 return Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                    Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
                     "IXVEVO", "PdsmqManaged", LocalSettingsFileName);
             }
         }
