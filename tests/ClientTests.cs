@@ -93,11 +93,14 @@ namespace IXVEVO.PdsmqManaged.Tests
             using (var client = NewClient(url))
             {
                 Assert.Null(await PostAsync(client, "late", "first"));
-                Assert.Null(await PostAsync(client, "late", "second"));
                 Assert.False(await client.FlushAsync(300, CancellationToken.None));
 
                 using (var server = new PdsServer(url.Port))
                 {
+                    // Sending stays suspended until a flush, so this one joins the buffer.
+                    Assert.Null(await PostAsync(client, "late", "second"));
+                    Assert.Empty(await server.GetMessagesAsync("project", "late"));
+
                     Assert.True(await client.FlushAsync(5000, CancellationToken.None));
                     var messages = await server.GetMessagesAsync("project", "late");
                     Assert.Equal(new[] { "first", "second" }, System.Array.ConvertAll(messages, m => m.GetProperty("body").GetString()));
