@@ -22,14 +22,6 @@ namespace IXVEVO.PdsmqManaged.Core.Client
         public abstract void Resume();
 
         /// <summary>Releases the client's connections.</summary>
-        public void Dispose()
-        {
-            Dispose(true);
-        }
-
-        /// <summary>Releases the client's resources.</summary>
-        protected virtual void Dispose(bool disposing)
-        {
-        }
+        public abstract void Dispose();
     }
 }

@@ -120,7 +120,8 @@ namespace IXVEVO.PdsmqManaged.Core.RestApi
             return stored;
         }
 
-        protected override void Dispose(bool disposing)
+        /// <inheritdoc />
+        public override void Dispose()
         {
             _httpClient.Dispose();
         }
