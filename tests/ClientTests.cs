@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Net;
@@ -22,7 +23,7 @@ namespace IXVEVO.PdsmqManaged.Tests
             _server = server;
         }
 
-        private static AbstractClient NewClient(System.Uri serverUrl, string token = PdsServer.Token)
+        private static AbstractClient NewClient(Uri serverUrl, string token = PdsServer.Token)
         {
             var client = ClientFactory.CreateClient(new ClientOptions("app", "1.0", token, "deploy-1") { ServerUrl = serverUrl });
             client.UserHasOptedIn = true;
@@ -35,13 +36,13 @@ namespace IXVEVO.PdsmqManaged.Tests
                 .PostMessageAsync(new Message(body, new Dictionary<string, string> { { "k", "v" } }), CancellationToken.None);
         }
 
-        private static System.Uri FreePortUrl()
+        private static Uri FreePortUrl()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            return new System.Uri($"http://127.0.0.1:{port}/");
+            return new Uri($"http://127.0.0.1:{port}/");
         }
 
         [Fact]
@@ -103,7 +104,7 @@ namespace IXVEVO.PdsmqManaged.Tests
 
                     Assert.True(await client.FlushAsync(5000, CancellationToken.None));
                     var messages = await server.GetMessagesAsync("project", "late");
-                    Assert.Equal(new[] { "first", "second" }, System.Array.ConvertAll(messages, m => m.GetProperty("body").GetString()));
+                    Assert.Equal(new[] { "first", "second" }, Array.ConvertAll(messages, m => m.GetProperty("body").GetString()));
                     Assert.NotNull(await PostAsync(client, "late", "third"));
                 }
             }

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Threading;
 
@@ -66,7 +67,7 @@ namespace IXVEVO.PdsmqManaged.Tests
         {
             var changes = new List<StateChangeType>();
             var serializer = NewSerializer(changes);
-            serializer.SessionTimeout = System.TimeSpan.FromMilliseconds(50);
+            serializer.SessionTimeout = TimeSpan.FromMilliseconds(50);
             var first = Serialize(serializer);
 
             Thread.Sleep(150);
