@@ -73,7 +73,8 @@ namespace IXVEVO.PdsmqManaged.Extra.Tracking
 
         /// <summary>
         /// Holds the dictionaries each call would have sent, in call order. Startup adds an
-        /// activation entry, shutdown adds a stopped entry, and each post adds one entry.
+        /// activation entry, shutdown adds a stopped entry, each post adds one entry, and a flush
+        /// clears them.
         /// </summary>
         public IList<PdsmqDictionary> EnqueuedMessages { get; private set; }
 
@@ -184,9 +185,8 @@ namespace IXVEVO.PdsmqManaged.Extra.Tracking
             {
                 WasFlushAsyncCalled = true;
 
-                // The messages are dropped only when ForceException is set. Otherwise the queued
-                // messages stay in place after a flush.
-                if (ForceException)
+                // A flush sends the queued messages, so they are no longer enqueued.
+                if (!ForceException)
                 {
                     EnqueuedMessages.Clear();
                 }

@@ -40,7 +40,10 @@ namespace IXVEVO.PdsmqManaged.Tests
             Assert.Equal("launch", messages[3]["onramp"]);
 
             await Assert.ThrowsAsync<ArgumentNullException>(() => mock.PostEventAsync(null));
+            Assert.True(await mock.FlushAsync());
+            Assert.Empty(mock.EnqueuedMessages);
 
+            await mock.PostDataAsync(new Dictionary<string, string> { { "k", "v" } }, "queue");
             mock.Reset();
             Assert.Empty(mock.EnqueuedMessages);
             Assert.False(mock.WasStartupAsyncCalled);
