@@ -913,7 +913,12 @@ namespace IXVEVO.PdsmqManaged.Extra.Tracking
         private async void FrameNavigatedAsync(object sender, NavigationEventArgs e)
         {
             // The screen name comes from NavigationEventArgs.ExtraData, the extra data passed with
-            // the navigation request.
+            // the navigation request; a navigation without it names no screen and posts nothing.
+            if (e.ExtraData == null)
+            {
+                return;
+            }
+
             var screen = new EventingScreen(e.ExtraData.ToString());
 
             // Use the same sub-session as the app lifecycle events
