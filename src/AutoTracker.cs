@@ -1148,8 +1148,8 @@ namespace IXVEVO.PdsmqManaged.Extra.Tracking
             using (Log.DebugMethod($"event={@event}, subsession={subsession}, userDefined={userDefined}"))
             {
                 // Returns null while stopped, which is why lifecycle posts must happen while the
-                // count is at least 1.
-                if (IsStopped)
+                // count is at least 1, and when no event topic is bound (tracking disabled).
+                if (IsStopped || _eventTopic == null)
                 {
                     return null;
                 }
