@@ -550,7 +550,7 @@ namespace IXVEVO.PdsmqManaged.Extra.Tracking
                         // _client only references _eventTopic
                         if (StatusChanged != null)
                         {
-                            StatusChanged = StatusChanged.GetInvocationList().Aggregate(StatusChanged, (current, d) => (EventHandler<StatusChangedEventArgs>)Delegate.Remove(current, d as EventHandler<StatusChangedEventArgs>));
+                            StatusChanged = StatusChanged.GetInvocationList().Aggregate(StatusChanged, (current, d) => (EventHandler<StatusChangedEventArgs>)Delegate.Remove(current, d));
                         }
 
                         _appName = null;
@@ -807,7 +807,7 @@ namespace IXVEVO.PdsmqManaged.Extra.Tracking
                     // _client only references _eventTopic
                     if (StatusChanged != null)
                     {
-                        StatusChanged = StatusChanged.GetInvocationList().Aggregate(StatusChanged, (current, d) => (EventHandler<StatusChangedEventArgs>)Delegate.Remove(current, d as EventHandler<StatusChangedEventArgs>));
+                        StatusChanged = StatusChanged.GetInvocationList().Aggregate(StatusChanged, (current, d) => (EventHandler<StatusChangedEventArgs>)Delegate.Remove(current, d));
                     }
 
                     _appName = null;
