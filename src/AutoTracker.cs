@@ -524,7 +524,7 @@ namespace IXVEVO.PdsmqManaged.Extra.Tracking
                     // 3 to 2 just logs and decrements in the finally block.
                     if (_startedRefCount == 1)
                     {
-                        Log.Debug($"AutoTracker is shutting down...");
+                        Log.Debug("AutoTracker is shutting down...");
 
                         UnhookAppLifecycleEventHandlers();
 
@@ -980,7 +980,7 @@ namespace IXVEVO.PdsmqManaged.Extra.Tracking
                 }
             }
 
-            Log.Debug($"...attempting to get the value from the registry...");
+            Log.Debug("...attempting to get the value from the registry...");
 
             // Note: found on 32/64 bit OS WITHOUT WMI service running, but exists in Registry
             try
@@ -1004,7 +1004,7 @@ namespace IXVEVO.PdsmqManaged.Extra.Tracking
                 }
             }
 
-            Log.Debug($"Returning 'unknown' for PC UUID");
+            Log.Debug("Returning 'unknown' for PC UUID");
             return Unknown;
         }
 
