@@ -179,7 +179,7 @@ namespace IXVEVO.PdsmqManaged.Extra.Tracking
         }
 
         public Task<bool> FlushAsync(
-            int timeoutMsec = 10000, CancellationToken cancellationToken = default(CancellationToken))
+            int timeoutMsec = AutoTracker.DefaultFlushTimeoutMsec, CancellationToken cancellationToken = default(CancellationToken))
         {
             using (Log.DebugMethod())
             {
@@ -279,7 +279,7 @@ namespace IXVEVO.PdsmqManaged.Extra.Tracking
         }
 
         public Task ShutdownAsync(
-            int timeoutMsec = 10000,
+            int timeoutMsec = AutoTracker.DefaultFlushTimeoutMsec,
             CancellationToken cancellationToken = default(
                 CancellationToken))
         {

@@ -81,7 +81,7 @@ namespace IXVEVO.PdsmqManaged.Extra.Tracking
         /// or an exception occurs.
         /// </returns>
         Task<bool> FlushAsync(
-            int timeoutMsec = 10000,
+            int timeoutMsec = AutoTracker.DefaultFlushTimeoutMsec,
             CancellationToken cancellationToken = default(CancellationToken));
 
         /// <summary>
@@ -141,7 +141,7 @@ namespace IXVEVO.PdsmqManaged.Extra.Tracking
         /// the flushing is actually done or not.
         /// </param>
         Task ShutdownAsync(
-            int timeoutMsec = 10000,
+            int timeoutMsec = AutoTracker.DefaultFlushTimeoutMsec,
             CancellationToken cancellationToken =
                 default(CancellationToken));
 
