@@ -313,16 +313,11 @@ namespace IXVEVO.PdsmqManaged.Extra.Tracking
             CancellationToken cancellationToken = default(CancellationToken),
             string nativeVersion = null)
         {
-            // Prepared beforehand so a null handler appears as "(null)" in the log line.
-            var postStartupTasksStr =
-                postStartupTasks == null ?
-                "(null)" : postStartupTasks.ToString();
-
             using (Log.DebugMethod(
                 string.Format(
                     "details={0}, postStartupTasks={1}, nativeVersion={2}",
                     details == null ? "(null)" : details.Dictionary.ToString(),
-                    postStartupTasksStr,
+                    postStartupTasks == null ? "(null)" : postStartupTasks.ToString(),
                     nativeVersion)))
             {
                 // Checked before the count goes up, so an invalid name leaves the tracker stopped
