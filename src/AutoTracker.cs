@@ -962,8 +962,8 @@ namespace IXVEVO.PdsmqManaged.Extra.Tracking
                         {
                             // trim optional "{...}" (if any)
                             returnValue = returnValue.TrimStart('{', ' ');
-                            // Strips optional braces and surrounding spaces. For example, "{ABC-1
-                            // }" becomes "ABC-1".
+                            // Strips optional braces and surrounding spaces. For example,
+                            // "{ABC-1 }" becomes "ABC-1".
                             returnValue = returnValue.TrimEnd('}', ' ');
                             return returnValue;
                         }
